@@ -1,0 +1,4 @@
+namespace ShoretelIntegration_Part.Integration
+{
+    internal delegate void UpdateStatusMessageDelegate(string msg);
+}
