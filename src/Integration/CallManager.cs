@@ -638,7 +638,7 @@ namespace ShoretelIntegration_Part.Integration
                     {
                         newStr += currentPhoneKeys[i];
                     }
-                    found = (currentPhoneKeys[i] == '+');
+                    found = found || (currentPhoneKeys[i] == '+');
                 }
 
                 return newStr;
