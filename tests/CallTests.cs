@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -16,7 +15,7 @@ namespace Tests
     /// <summary>The part started in focus with the softphone running and one headset added.</summary>
     public class CallTests : IDisposable
     {
-        private readonly Process softphone = Host.StartSoftphone();
+        private readonly int softphone = Host.StartSoftphone();
         private readonly ISoftphoneIntegrationPart part = Host.StartConnected();
         private readonly Headset headset;
 

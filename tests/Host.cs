@@ -33,20 +33,33 @@ namespace Tests
             return container.GetExportedValue<ISoftphoneIntegrationPart>();
         }
 
-        public static Process StartSoftphone()
+        /// <summary>
+        /// Starts stubs/ShoreTel as a child of a shell that reaps it, since Mono knows its own
+        /// children by the name they were started with; returns the softphone's process id.
+        /// </summary>
+        public static int StartSoftphone()
         {
-            string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/ShoreTel");
-            // Started directly, so that Mono knows its child by the script's name.
-            Process process = Process.Start(new ProcessStartInfo(Path.GetFullPath(script)) { UseShellExecute = false });
-            Until(() => Process.GetProcessesByName("ShoreTel").Any(p => p.Id == process.Id));
-            return process;
+            string script = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/ShoreTel"));
+            Process shell = Process.Start(new ProcessStartInfo("sh", "-c '\"" + script + "\" & echo $!; wait'")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            int id = int.Parse(shell.StandardOutput.ReadLine());
+            Until(() => IsRunning(id));
+            return id;
         }
 
-        public static void EndSoftphone(Process process)
+        public static void EndSoftphone(int id)
         {
-            if (!process.HasExited)
-                process.Kill();
-            process.WaitForExit();
+            if (IsRunning(id))
+                Process.GetProcessById(id).Kill();
+            Until(() => !IsRunning(id));
+        }
+
+        private static bool IsRunning(int id)
+        {
+            return Process.GetProcessesByName("ShoreTel").Any(process => process.Id == id);
         }
 
         /// <summary>Starts the part in focus and waits until the softphone is handed to CallManager.</summary>
@@ -79,11 +92,11 @@ namespace Tests
         }
     }
 
-    /// <summary>Keeps the log's lines; Fail makes writing a matching line throw.</summary>
+    /// <summary>Keeps the log's lines; FailOn makes writing a matching line throw.</summary>
     class LogListener : TraceListener
     {
         private readonly List<string> lines = new List<string>();
-        public Func<string, bool> Fail = line => false;
+        public Func<string, bool> FailOn = line => false;
 
         public bool Contains(string text)
         {
@@ -98,7 +111,7 @@ namespace Tests
 
         public override void WriteLine(string message)
         {
-            if (Fail(message))
+            if (FailOn(message))
                 throw new InvalidOperationException("log failed on: " + message);
             lock (lines)
                 lines.Add(message);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics;
 using JabraTelephonyApi;
 using Microsoft.Win32;
 using ShoretelIntegration_Part.Integration;
@@ -48,7 +47,7 @@ namespace Tests
         [Fact]
         public void StartConnectsOnceAndStopDropsLaterCalls()
         {
-            Process softphone = Host.StartSoftphone();
+            int softphone = Host.StartSoftphone();
             ISoftphoneIntegrationPart part = Host.Compose();
             int changes = 0;
             ((INotifyPropertyChanged)part).PropertyChanged += (sender, e) => changes++;
@@ -75,7 +74,7 @@ namespace Tests
             part.Start();
             Assert.Equal(NotConnected, part.CurrentIntegrationState);
 
-            Process softphone = Host.StartSoftphone();
+            int softphone = Host.StartSoftphone();
             Host.Until(() => part.CurrentIntegrationState.IsConnected, 12000);
             Host.StopConnected(part);
             Host.EndSoftphone(softphone);
@@ -87,7 +86,7 @@ namespace Tests
             ISoftphoneIntegrationPart part = Host.Compose();
             Exception cause = null;
             part.ExceptionFromWorkerThread += (sender, exception) => cause = exception;
-            Host.Log.Fail = line => line.StartsWith("SHORETEL Initial connect attempt started");
+            Host.Log.FailOn = line => line.StartsWith("SHORETEL Initial connect attempt started");
             try
             {
                 part.Start();
@@ -95,7 +94,7 @@ namespace Tests
             }
             finally
             {
-                Host.Log.Fail = line => false;
+                Host.Log.FailOn = line => false;
             }
 
             Assert.Contains("SHORETEL Initial connect attempt started", cause.Message);

@@ -9,7 +9,7 @@ namespace ShoretelIntegration_Part.Integration
     // This class is used for synchronizing calls to JabraTelephonyApi.
     // See answer in http://stackoverflow.com/questions/9928873/call-com-control-in-same-thread-every-time
     [Synchronization]
-    class CallManager : ICallManager
+    class CallManager : ContextBoundObject, ICallManager
     {
         // Constants used for timing of hook switch off-delayed events
         private const Int32 ON_HOOK_DELAY_MS = 400;
