@@ -194,6 +194,9 @@ namespace ShoretelIntegration_Part
                 return;
             Logger.Write("SHORETEL Starting Shoretel Integration thread");
             AutoResetEvent mainFormStartedEvent = new AutoResetEvent(false);
+            // Marked started before the task runs, so that the fault continuation's reset is
+            // the last word when the form or its thread fails.
+            IsStarted = true;
 
             Task.Factory
                 .StartNew(() =>
@@ -229,11 +232,9 @@ namespace ShoretelIntegration_Part
                     }
                 }, TaskContinuationOptions.OnlyOnFaulted);
 
-            // Start returns when the form is created or after 10 seconds, whichever comes first,
-            // and marks the part started in both cases.
+            // Start returns when the form is created or after 10 seconds, whichever comes first.
             mainFormStartedEvent.WaitOne(10000);    // wait up to 10 seconds for the form to properly init
             Logger.Write("SHORETEL integration is now started");
-            IsStarted = true;
         }
 
         public void Stop()

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using JabraTelephonyApi;
-using ShoretelIntegration_Part;
 using ShoretelIntegration_Part.Integration;
 using SoftphoneIntegrationPartInterface;
 using STMLCONTROLLib;
@@ -227,7 +225,7 @@ namespace Tests
         [Fact]
         public void StatusFormFollowsTheMessagesAndOnlyHidesWhenTheUserClosesIt()
         {
-            Form form = (Form)typeof(ShoretelIntegration).GetField("mainForm", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(part);
+            Form form = Host.StatusForm(part);
             Func<string, string> text = name => (string)form.Invoke((Func<string>)(() => form.Controls[name].Text));
             Assert.Equal("Connected to ShoreTel", text("textBoxSoftphoneStatus"));
 

@@ -4,8 +4,11 @@ using System.ComponentModel.Composition.Hosting;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Windows.Forms;
+using ShoretelIntegration_Part;
 using ShoretelIntegration_Part.Integration;
 using SoftphoneIntegrationPartInterface;
 using STMLCONTROLLib;
@@ -70,6 +73,12 @@ namespace Tests
             part.Start();
             Until(() => part.CurrentIntegrationState.IsConnected && CallManager.Instance.IsSoftphoneAvailable());
             return part;
+        }
+
+        /// <summary>The part's status form, which the part keeps to itself.</summary>
+        public static Form StatusForm(ISoftphoneIntegrationPart part)
+        {
+            return (Form)typeof(ShoretelIntegration).GetField("mainForm", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(part);
         }
 
         /// <summary>Logs the user out, which clears what is left of the calls, and stops the part.</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Windows.Forms;
 using JabraTelephonyApi;
 using Microsoft.Win32;
 using ShoretelIntegration_Part.Integration;
@@ -58,9 +59,11 @@ namespace Tests
             Assert.True(part.IsStarted);
             Assert.Equal(1, changes);
             Assert.True(Host.Log.Contains("SHORETEL Connected to ShoreTel"));
+            Form form = Host.StatusForm(part);
 
             Host.StopConnected(part);
             Assert.False(part.IsStarted);
+            Assert.True(form.IsDisposed);
             part.DeviceAdded(new List<string> { "usb-late" });
             part.SoftphoneInFocus = part.Id;
             Assert.Null(TelephonyDeviceFactory.Find("usb-late"));
@@ -86,7 +89,7 @@ namespace Tests
             ISoftphoneIntegrationPart part = Host.Compose();
             Exception cause = null;
             part.ExceptionFromWorkerThread += (sender, exception) => cause = exception;
-            Host.Log.FailOn = line => line.StartsWith("SHORETEL Initial connect attempt started");
+            Host.Log.FailOn = line => line.StartsWith("SHORETEL HeadsetProvider started");
             try
             {
                 part.Start();
@@ -97,8 +100,10 @@ namespace Tests
                 Host.Log.FailOn = line => false;
             }
 
-            Assert.Contains("SHORETEL Initial connect attempt started", cause.Message);
+            Assert.Contains("SHORETEL HeadsetProvider started", cause.Message);
             Assert.Equal(NotConnected, part.CurrentIntegrationState);
+            Assert.False(part.IsStarted);
+            part.Stop();
         }
     }
 }

@@ -31,21 +31,32 @@ namespace ShoretelIntegration_Part.Integration
             // Show message so user knows what's going on
             statusMessageDelegate.Invoke("Make sure {0} is running and you are logged in");
 
-            currentDevice = null;
-            availableDevices.Clear();
+            lock (deviceLock)
+            {
+                currentDevice = null;
+                availableDevices.Clear();
+            }
         }
 
         public void Stop(Boolean serverIsShuttingDown)
         {
             Logger.Write("SHORETEL HeadsetProvider stopped");
 
-            if (currentDevice != null)
+            lock (deviceLock)
             {
-                currentDevice = null;
-                CallManager.Instance.SetHeadset(null);
-            }
+                if (currentDevice != null)
+                {
+                    currentDevice.ButtonInput -= OnButtonInput;
+                    currentDevice = null;
+                    CallManager.Instance.SetHeadset(null);
+                }
 
-            availableDevices.Clear();
+                foreach (ITelephonyDevice d in availableDevices)
+                {
+                    d.Dispose();
+                }
+                availableDevices.Clear();
+            }
 
             statusMessageDelegate.Invoke("Make sure {0} is running and you are logged in");
             Logger.Write("SHORETEL Disconnected from Jabra Device Service");
@@ -53,15 +64,19 @@ namespace ShoretelIntegration_Part.Integration
 
         private void SetEventHandlers()
         {
-            if (currentDevice != null)
+            lock (deviceLock)
             {
-                Logger.Write("SHORETEL Setting button event handler for " + currentDevice.Name);
-                
-                currentDevice.ButtonInput += OnButtonInput;
-            }
-            else
-            {
-                Logger.Write("SHORETEL SetEventHandlers(): currentDevice is null");
+                if (currentDevice != null)
+                {
+                    Logger.Write("SHORETEL Setting button event handler for " + currentDevice.Name);
+
+                    currentDevice.ButtonInput -= OnButtonInput; // never twice, whichever call comes last
+                    currentDevice.ButtonInput += OnButtonInput;
+                }
+                else
+                {
+                    Logger.Write("SHORETEL SetEventHandlers(): currentDevice is null");
+                }
             }
         }
 
@@ -259,18 +274,20 @@ namespace ShoretelIntegration_Part.Integration
                         Logger.Write("SHORETEL Current headset detached: " + dev.Name);
                         currentDevice = null;
 
-                        statusMessageDelegate.Invoke("No headset available");
-
                         // Change device
                         if (availableDevices.Count > 0)
                         {
                             currentDevice = availableDevices[0];
                             Logger.Write("SHORETEL Switch over to device " + currentDevice.ProductId);
                         }
+                        else
+                        {
+                            statusMessageDelegate.Invoke("No headset available");
+                        }
                         CallManager.Instance.SetHeadset(currentDevice);
                         SetEventHandlers();
-                        dev.Dispose();
                     }
+                    dev.Dispose();
                 }
             }
         }

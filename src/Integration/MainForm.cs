@@ -109,7 +109,8 @@ namespace ShoretelIntegration_Part.Integration
         public void ConnectToShoretel()
         {
             Logger.Write("SHORETEL Initial connect attempt started");
-            shoreTelClient.Connect(this.Handle);
+            if (shoreTelClient != null)
+                shoreTelClient.Connect(this.Handle);
             Logger.Write("SHORETEL Initial connect attempt completed");
         }
 
@@ -127,12 +128,15 @@ namespace ShoretelIntegration_Part.Integration
 
         /// <summary>
         /// Called on the form's thread from ShoretelIntegration.Stop. The provider and the client
-        /// are stopped before the form closes.
+        /// are stopped before the form closes. A call to Close reports a user close, so the
+        /// handler that only hides the form is detached first.
         /// </summary>
         public void StopAndClose()
         {
             headsetProvider.Stop(true);
-            shoreTelClient.Disconnect();
+            if (shoreTelClient != null)
+                shoreTelClient.Disconnect();
+            FormClosing -= MainFormClosing;
             Close();
         }
 

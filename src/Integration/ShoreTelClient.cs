@@ -98,7 +98,10 @@ namespace ShoretelIntegration_Part.Integration
                         return;
                     }
 
-                    statusMessageDelegate(CONNECTED);
+                    if (shoreTelProcessFound)
+                    {
+                        statusMessageDelegate(CONNECTED);
+                    }
                     object[] objShoreTelEvent = (object[])shoreTelInterface.GetNextEvent();
 
                     if (objShoreTelEvent != null)
@@ -273,7 +276,8 @@ namespace ShoretelIntegration_Part.Integration
 
         private string GetTAPIErrorString(TAPIError tapiError)
         {
-            return tapiError.ToString().Substring(3);
+            string name = tapiError.ToString();
+            return name.Substring(name.IndexOf('_') + 1);
         }
 
         #endregion
@@ -434,7 +438,7 @@ namespace ShoretelIntegration_Part.Integration
             catch (Exception e)
             {
                 Logger.Write("SHORETEL AcceptCall failed. Exception: " + e.Message);
-                callManager.FromSoftphoneCallEnded(callId);
+                callManager.FromSoftphoneCallEnded(Int32.Parse(incomingCallId));
             }
         }
 
