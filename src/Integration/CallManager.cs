@@ -413,7 +413,7 @@ namespace ShoretelIntegration_Part.Integration
                     }
                 }
 
-                Call call = new Call(callId, Integration.CallState.IncomingRing, Integration.CallType.IncomingCall);
+                new Call(callId, Integration.CallState.IncomingRing, Integration.CallType.IncomingCall);
             }
             catch (Exception e)
             {

@@ -593,14 +593,14 @@ namespace ShoretelIntegration_Part.Integration
         {
             IntPtr hwnd = IntPtr.Zero;
 
-            string shoteTelClassName = Settings.Default.ShoreTelClassName;
-            StringBuilder windowCaption = new StringBuilder(shoteTelClassName.Length + 1);
+            string shoreTelClassName = Settings.Default.ShoreTelClassName;
+            StringBuilder windowCaption = new StringBuilder(shoreTelClassName.Length + 1);
 
             //// We need this loop for findwindowex to keep searching untill we find based on class name
             do
             {
-                hwnd = Win32API.FindWindowEx(IntPtr.Zero, hwnd, shoteTelClassName, null);
-                Win32API.GetWindowText(hwnd, windowCaption, shoteTelClassName.Length + 1);
+                hwnd = Win32API.FindWindowEx(IntPtr.Zero, hwnd, shoreTelClassName, null);
+                Win32API.GetWindowText(hwnd, windowCaption, shoreTelClassName.Length + 1);
                 if (windowCaption.Length > 0 && windowCaption.ToString().Contains(Settings.Default.ShoreTelClassNameToMatch))
                 {
                     break;
@@ -647,9 +647,9 @@ namespace ShoretelIntegration_Part.Integration
             acceptCallDel.BeginInvoke(Convert.ToString(incomingCallId), null, null);
         }
 
-        public void RejectCall(int rejetcCallId)
+        public void RejectCall(int rejectCallId)
         {
-            rejectCallDel.BeginInvoke(rejetcCallId, null, null);
+            rejectCallDel.BeginInvoke(rejectCallId, null, null);
         }
 
         public void Dial(string number)
@@ -746,7 +746,7 @@ namespace ShoretelIntegration_Part.Integration
 
             // Shoretel 8.2
             string[] currentUserPathsToShoretelRegistryKeys = new string[] { @"Software\Shoreline Teleworks\Shoreware Client", 
-                                                                             @"Software\Shoreline Teleworks\ShoreTel Client" }; ;
+                                                                             @"Software\Shoreline Teleworks\ShoreTel Client" };
 
             foreach (string pathToShoretelRegistryKey in currentUserPathsToShoretelRegistryKeys)
             {
