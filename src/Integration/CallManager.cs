@@ -2,6 +2,7 @@ using System;
 using JabraTelephonyApi;
 
 using System.Runtime.Remoting.Contexts;
+using System.Threading;
 using Microsoft.Practices.EnterpriseLibrary.Logging;
 
 namespace ShoretelIntegration_Part.Integration
@@ -19,7 +20,7 @@ namespace ShoretelIntegration_Part.Integration
         static readonly CallManager instance = new CallManager();
         public static CallManager Instance { get { return instance; } }
 
-        private JabraTelephonyApi.ITelephonyDevice headset;
+        private ITelephonyDevice headset;
         private ISoftphone softphone;
 
         private Boolean redialPending;                                 // true between the time we heard us place the phone off-hook to make a redial (but before the event is signaled back) and our processing of that event  
@@ -37,8 +38,8 @@ namespace ShoretelIntegration_Part.Integration
         private CallManager()
         {
             muted = false;
-            onHookTimer = new System.Threading.Timer(SetOnHookDelayed, null, -1, -1);
-            offHookEventWindowTimer = new System.Threading.Timer(OffHookEventWindowExpired, null, -1, -1);
+            onHookTimer = new System.Threading.Timer(SetOnHookDelayed, null, Timeout.Infinite, Timeout.Infinite);
+            offHookEventWindowTimer = new System.Threading.Timer(OffHookEventWindowExpired, null, Timeout.Infinite, Timeout.Infinite);
         }
 
         public void SetSoftphone(ISoftphone softphone)
@@ -53,7 +54,7 @@ namespace ShoretelIntegration_Part.Integration
             }
         }
 
-        public void SetHeadset(JabraTelephonyApi.ITelephonyDevice headset)
+        public void SetHeadset(ITelephonyDevice headset)
         {
             this.headset = headset;
 
@@ -62,7 +63,7 @@ namespace ShoretelIntegration_Part.Integration
             if (headset != null)
             {
                 // Put headset into correct state (if there is time for this)
-                Call call = Call.FindCall(Integration.CallState.OnLocalHold);
+                Call call = Call.FindCall(CallState.OnLocalHold);
                 bool anyCallsActive = AnyCallsActive();
                 if (anyCallsActive || call != null)
                 {
@@ -82,7 +83,7 @@ namespace ShoretelIntegration_Part.Integration
                 }
                 else
                 {
-                    call = Call.FindCall(Integration.CallState.IncomingRing);
+                    call = Call.FindCall(CallState.IncomingRing);
                     if (call != null)
                     {
                         if (headset.Lock())
@@ -133,18 +134,18 @@ namespace ShoretelIntegration_Part.Integration
 
             Logger.Write("SHORETEL FromHeadsetHookSwitch - offHook=" + offHook);
 
-            onHookTimer.Change(-1, -1); // Disarm delayed on-hook event
+            onHookTimer.Change(Timeout.Infinite, Timeout.Infinite); // Disarm delayed on-hook event
 
             if (offHook)
             {
                 offHookEventWindowOpen = false;
 
-                Call call = Call.FindCall(Integration.CallState.IncomingRing);
+                Call call = Call.FindCall(CallState.IncomingRing);
 
                 if (call != null)
                 {
                     softphone.AcceptCall(call.CallId);
-                    call.SetCallState(Integration.CallState.IncomingRingInProgressPending);
+                    call.SetCallState(CallState.IncomingRingInProgressPending);
                     return;
                 }
                 else
@@ -171,7 +172,7 @@ namespace ShoretelIntegration_Part.Integration
             }
             else
             {
-                Call inProgressCall = Call.FindCall(Integration.CallState.InProgress);
+                Call inProgressCall = Call.FindCall(CallState.InProgress);
                 
                 currentPhoneKeys = "";
 
@@ -190,10 +191,10 @@ namespace ShoretelIntegration_Part.Integration
                 {
                     foreach (Call call in Call.GetAllCalls())
                     {
-                        if (call.GetCallState() != Integration.CallState.IncomingRing && call.GetCallState() != Integration.CallState.OnLocalHold)
+                        if (call.GetCallState() != CallState.IncomingRing && call.GetCallState() != CallState.OnLocalHold)
                         {
                             softphone.EndCall(call.CallId);
-                            call.SetCallState(Integration.CallState.FinishPending);
+                            call.SetCallState(CallState.FinishPending);
                         }
                         else
                         {
@@ -201,7 +202,7 @@ namespace ShoretelIntegration_Part.Integration
                             {
                                 Logger.Write("SHORETEL Opening off-hook event window");
                                 offHookEventWindowOpen = true;
-                                offHookEventWindowTimer.Change(OFF_HOOK_EVENT_TIMEOUT_MS, -1);
+                                offHookEventWindowTimer.Change(OFF_HOOK_EVENT_TIMEOUT_MS, Timeout.Infinite);
                             }
                         }
                     }
@@ -232,7 +233,7 @@ namespace ShoretelIntegration_Part.Integration
 
         public void FromHeadsetRejectCall()
         {
-            Call call = Call.FindCall(Integration.CallState.IncomingRing);
+            Call call = Call.FindCall(CallState.IncomingRing);
 
             if (call != null && headset.IsLocked)
             {
@@ -243,10 +244,10 @@ namespace ShoretelIntegration_Part.Integration
             {
                 foreach (Call c in Call.GetAllCalls())
                 {
-                    if (c.GetCallState() == Integration.CallState.OnLocalHold)
+                    if (c.GetCallState() == CallState.OnLocalHold)
                     {
                         softphone.EndCall(c.CallId);
-                        c.SetCallState(Integration.CallState.FinishPending);
+                        c.SetCallState(CallState.FinishPending);
                     }
                 }
             }
@@ -254,8 +255,8 @@ namespace ShoretelIntegration_Part.Integration
 
         public void FromHeadsetFlash()
         {
-            Call inProgressCall = Call.FindCall(Integration.CallState.InProgress);
-            Call incomingCall = Call.FindCall(Integration.CallState.IncomingRing);
+            Call inProgressCall = Call.FindCall(CallState.InProgress);
+            Call incomingCall = Call.FindCall(CallState.IncomingRing);
             Call onHoldCall = Call.GetNextOnHoldCall();  // get any calls that are on hold
 
             try
@@ -267,7 +268,7 @@ namespace ShoretelIntegration_Part.Integration
                     if (!inProgressCall.IsConferenceCall())
                     {
                         softphone.SetCallOnHold(inProgressCall.CallId);
-                        inProgressCall.SetCallState(Integration.CallState.OnHoldPending);
+                        inProgressCall.SetCallState(CallState.OnHoldPending);
                         resumeCallPending = false;
                     }
                     else
@@ -275,7 +276,7 @@ namespace ShoretelIntegration_Part.Integration
                         foreach (Call call in Call.GetConferenceCalls(inProgressCall.conferenceId))
                         {
                             softphone.SetCallOnHold(call.CallId);
-                            call.SetCallState(Integration.CallState.OnHoldPending);
+                            call.SetCallState(CallState.OnHoldPending);
                             resumeCallPending = false;
                         }
                     }
@@ -284,7 +285,7 @@ namespace ShoretelIntegration_Part.Integration
                 if (incomingCall != null)
                 {
                     softphone.AcceptCall(incomingCall.CallId);
-                    incomingCall.SetCallState(Integration.CallState.IncomingRingInProgressPending);
+                    incomingCall.SetCallState(CallState.IncomingRingInProgressPending);
                     return;
                 }
 
@@ -293,7 +294,7 @@ namespace ShoretelIntegration_Part.Integration
                     if (!onHoldCall.IsConferenceCall())
                     {
                         softphone.ResumeHeldCall(onHoldCall.CallId);
-                        onHoldCall.SetCallState(Integration.CallState.InProgressPending);
+                        onHoldCall.SetCallState(CallState.InProgressPending);
                         resumeCallPending = true;
                     }
                     else
@@ -301,7 +302,7 @@ namespace ShoretelIntegration_Part.Integration
                         foreach(Call call in Call.GetConferenceCalls(onHoldCall.conferenceId))
                         {
                             softphone.ResumeHeldCall(call.CallId);
-                            call.SetCallState(Integration.CallState.InProgressPending);
+                            call.SetCallState(CallState.InProgressPending);
                             resumeCallPending = true;
                         }
                     }
@@ -319,7 +320,7 @@ namespace ShoretelIntegration_Part.Integration
             if (!keyPressed)
             {
                 currentPhoneKeys += key.ToString();
-                if (Call.FindCall(Integration.CallState.InProgress) != null) // Phone must be off hook to dial
+                if (Call.FindCall(CallState.InProgress) != null) // Phone must be off hook to dial
                 {
                     softphone.SetPhoneKeyNumber(currentPhoneKeys);
                     currentPhoneKeys = "";
@@ -367,14 +368,14 @@ namespace ShoretelIntegration_Part.Integration
                     return;
                 }
 
-                onHookTimer.Change(-1, -1); // Disarm delayed on-hook event
+                onHookTimer.Change(Timeout.Infinite, Timeout.Infinite); // Disarm delayed on-hook event
 
                 if (!headset.Lock())
                 {
                     return; // Failed locking our call will continue below without a headset connection
                 }
 
-                new Call(callId, Integration.CallState.OutgoingRing, Integration.CallType.OutgoingCall);
+                new Call(callId, CallState.OutgoingRing, CallType.OutgoingCall);
                 headset.SetHookState(true);
             }
             catch (Exception e)
@@ -403,7 +404,7 @@ namespace ShoretelIntegration_Part.Integration
                     return; // We just don't care to hook up with the headset if we're not able to lock it
                 }
 
-                if (Call.FindCall(Integration.CallState.IncomingRing) == null)
+                if (Call.FindCall(CallState.IncomingRing) == null)
                 {
                     headset.SetRinger(true);
 
@@ -413,7 +414,7 @@ namespace ShoretelIntegration_Part.Integration
                     }
                 }
 
-                new Call(callId, Integration.CallState.IncomingRing, Integration.CallType.IncomingCall);
+                new Call(callId, CallState.IncomingRing, CallType.IncomingCall);
             }
             catch (Exception e)
             {
@@ -438,24 +439,24 @@ namespace ShoretelIntegration_Part.Integration
                 {
                     call.onRemotehold = false;
                 }
-                if (call.GetCallState() == Integration.CallState.OnHoldPending || call.GetCallState() == Integration.CallState.FinishPending)  // We are waiting for on-hold or finish already, so this is a bogus event
+                if (call.GetCallState() == CallState.OnHoldPending || call.GetCallState() == CallState.FinishPending)  // We are waiting for on-hold or finish already, so this is a bogus event
                 {
                     return;
                 }
 
-                onHookTimer.Change(-1, -1); // Disarm delayed on-hook event
+                onHookTimer.Change(Timeout.Infinite, Timeout.Infinite); // Disarm delayed on-hook event
 
-                if(call.GetCallState() == Integration.CallState.IncomingRingInProgressPending || call.GetCallState() == Integration.CallState.IncomingRing)
+                if(call.GetCallState() == CallState.IncomingRingInProgressPending || call.GetCallState() == CallState.IncomingRing)
                 {
                     correctingDevice = true;    // This is the case where we are after an SetHeadset() call
                 }
 
-                call.SetCallState(Integration.CallState.InProgress);
+                call.SetCallState(CallState.InProgress);
                 if (headset != null && headset.IsLocked) // Change device state to In Call
                 {
                     headset.SetHookState(true);
 
-                    headset.SetCallOnHold(Call.FindCall(Integration.CallState.OnLocalHold) != null);
+                    headset.SetCallOnHold(Call.FindCall(CallState.OnLocalHold) != null);
 
                     currentPhoneKeys = "";       // Clear keypad buffer
 
@@ -465,7 +466,7 @@ namespace ShoretelIntegration_Part.Integration
                     }
 
                     // Check if a new call is incoming or dialling, that should ring...
-                    Call ringingCall = Call.FindCall(Integration.CallState.IncomingRing);
+                    Call ringingCall = Call.FindCall(CallState.IncomingRing);
 
                     if (ringingCall != null)
                     {
@@ -498,8 +499,8 @@ namespace ShoretelIntegration_Part.Integration
                         return;
                     }
 
-                    Integration.CallState callState = call.GetCallState();
-                    if (callState == Integration.CallState.IncomingRing || callState == Integration.CallState.IncomingRingInProgressPending)
+                    CallState callState = call.GetCallState();
+                    if (callState == CallState.IncomingRing || callState == CallState.IncomingRingInProgressPending)
                     {
                         if (headset != null && headset.IsLocked)
                         {
@@ -524,7 +525,7 @@ namespace ShoretelIntegration_Part.Integration
 
                             if (wasRingingCall)
                             {
-                                nextRingingCall = Call.FindCall(Integration.CallState.IncomingRing);
+                                nextRingingCall = Call.FindCall(CallState.IncomingRing);
                             }
 
                             if (nextRingingCall != null)
@@ -543,7 +544,7 @@ namespace ShoretelIntegration_Part.Integration
                             else if (offHookEventWindowOpen)
                             {
                                 Logger.Write("SHORETEL Starting on-hook timer");
-                                onHookTimer.Change(ON_HOOK_DELAY_MS, -1);
+                                onHookTimer.Change(ON_HOOK_DELAY_MS, Timeout.Infinite);
                             }
                             else
                             {
@@ -579,17 +580,17 @@ namespace ShoretelIntegration_Part.Integration
                 }
 
                 Call call = Call.FindCall(callId);
-                if (call == null || call.GetCallState() == Integration.CallState.OnLocalHold)
+                if (call == null || call.GetCallState() == CallState.OnLocalHold)
                 {
                     return; // We know nothing of this call, or the headset already knows it
                 }
 
-                Boolean wasRingingCall = (call.GetCallState() == Integration.CallState.IncomingRing);
+                Boolean wasRingingCall = (call.GetCallState() == CallState.IncomingRing);
 
                 headset.SetCallOnHold(true);
-                call.SetCallState(Integration.CallState.OnLocalHold);
+                call.SetCallState(CallState.OnLocalHold);
 
-                if (Call.FindCall(Integration.CallState.IncomingRing) == null)
+                if (Call.FindCall(CallState.IncomingRing) == null)
                 {
                     if(AnyCallsActive())
                     {
@@ -598,7 +599,7 @@ namespace ShoretelIntegration_Part.Integration
                     else
                     {
                         Logger.Write("SHORETEL Starting on-hook timer");
-                        onHookTimer.Change(ON_HOOK_DELAY_MS, -1);
+                        onHookTimer.Change(ON_HOOK_DELAY_MS, Timeout.Infinite);
 
                         hookSwitchPendingForHold = true;
                     }
@@ -609,7 +610,7 @@ namespace ShoretelIntegration_Part.Integration
                    headset.SetRinger(false);
                 }
 
-                if (redialPending && Call.FindCall(Integration.CallState.OnHoldPending) == null)
+                if (redialPending && Call.FindCall(CallState.OnHoldPending) == null)
                 {
                     redialPending = false; // Headset is on hook
                     redialNumber = currentPhoneKeys;
@@ -649,10 +650,10 @@ namespace ShoretelIntegration_Part.Integration
 
         private Boolean AnyCallsActive()
         {
-            Boolean inProgress = (Call.FindCall(Integration.CallState.InProgress) != null);
-            Boolean inProgressPending = (Call.FindCall(Integration.CallState.InProgressPending) != null) || (Call.FindCall(Integration.CallState.IncomingRingInProgressPending) != null);
-            Boolean outgoingRing = (Call.FindCall(Integration.CallState.OutgoingRing) != null);
-            Boolean localHold = (Call.FindCall(Integration.CallState.OnLocalHold) != null);
+            Boolean inProgress = (Call.FindCall(CallState.InProgress) != null);
+            Boolean inProgressPending = (Call.FindCall(CallState.InProgressPending) != null) || (Call.FindCall(CallState.IncomingRingInProgressPending) != null);
+            Boolean outgoingRing = (Call.FindCall(CallState.OutgoingRing) != null);
+            Boolean localHold = (Call.FindCall(CallState.OnLocalHold) != null);
 
             if (headset != null && headset.IsCallOnHoldSupported)
             {
@@ -675,7 +676,7 @@ namespace ShoretelIntegration_Part.Integration
 
         private void SetOnHookDelayed(Object state)
         {
-            onHookTimer.Change(-1, -1); // Disable any delayed on-hook event
+            onHookTimer.Change(Timeout.Infinite, Timeout.Infinite); // Disable any delayed on-hook event
 
             if (headset != null)
             {
@@ -693,7 +694,7 @@ namespace ShoretelIntegration_Part.Integration
 
         private void OffHookEventWindowExpired(Object state)
         {
-            offHookEventWindowTimer.Change(-1, -1); // Disable any delayed on-hook event
+            offHookEventWindowTimer.Change(Timeout.Infinite, Timeout.Infinite); // Disable any delayed on-hook event
 
             offHookEventWindowOpen = false;
 
