@@ -54,7 +54,7 @@ namespace ShoretelIntegration_Part
         public ShoretelIntegration()
         {
             softphoneInFocus = Guid.Empty;
-            CurrentIntegrationState = new IntegrationState(false, string.Format("Make sure {0} is running and you are logged in", SOFTPHONE_NAME));
+            CurrentIntegrationState = new IntegrationState(false, string.Format(ShoreTelClient.NOTCONNECTED, SOFTPHONE_NAME));
             IsSoftphoneInstalled = IsShoretelInstalled();
         }
         #endregion
@@ -219,7 +219,7 @@ namespace ShoretelIntegration_Part
                 {
                     // This continuation runs only when the task faulted. The state falls back to
                     // not connected and IsStarted is cleared, so a later Start can run again.
-                    UpdateState(new IntegrationState(false, string.Format("Make sure {0} is running and you are logged in", SoftphoneName)));
+                    UpdateState(new IntegrationState(false, string.Format(ShoreTelClient.NOTCONNECTED, SoftphoneName)));
                     IsStarted = false;
                     if (o.Exception != null)
                     {

@@ -29,7 +29,7 @@ namespace ShoretelIntegration_Part.Integration
             Logger.Write("SHORETEL HeadsetProvider started");
 
             // Show message so user knows what's going on
-            statusMessageDelegate.Invoke("Make sure {0} is running and you are logged in");
+            statusMessageDelegate.Invoke(ShoreTelClient.NOTCONNECTED);
 
             lock (deviceLock)
             {
@@ -58,7 +58,7 @@ namespace ShoretelIntegration_Part.Integration
                 availableDevices.Clear();
             }
 
-            statusMessageDelegate.Invoke("Make sure {0} is running and you are logged in");
+            statusMessageDelegate.Invoke(ShoreTelClient.NOTCONNECTED);
             Logger.Write("SHORETEL Disconnected from Jabra Device Service");
         }
 
@@ -282,7 +282,7 @@ namespace ShoretelIntegration_Part.Integration
                         }
                         else
                         {
-                            statusMessageDelegate.Invoke("No headset available");
+                            statusMessageDelegate.Invoke(ShoreTelClient.NO_HEADSET_AVAILABLE);
                         }
                         CallManager.Instance.SetHeadset(currentDevice);
                         SetEventHandlers();

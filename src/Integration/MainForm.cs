@@ -82,15 +82,15 @@ namespace ShoretelIntegration_Part.Integration
             // updates the text box.
             switch (msg)
             {
-                case "Connected to ShoreTel":
+                case ShoreTelClient.CONNECTED:
                     shoretelIntegration.UpdateState(new IntegrationState(true, string.Empty));
                     break;
-                case "Make sure {0} is running and you are logged in":
+                case ShoreTelClient.NOTCONNECTED:
                     // The matched text holds a {0} placeholder, which is filled here with
                     // SOFTPHONE_NAME.
                     shoretelIntegration.UpdateState(new IntegrationState(false, string.Format(msg, ShoretelIntegration.SOFTPHONE_NAME)));
                     break;
-                case "No headset available":
+                case ShoreTelClient.NO_HEADSET_AVAILABLE:
                     shoretelIntegration.UpdateState(new IntegrationState(false, msg));
                     break;
             }
