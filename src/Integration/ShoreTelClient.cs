@@ -574,19 +574,12 @@ namespace ShoretelIntegration_Part.Integration
 
         private static bool IsShoreTelSoftphoneRunning()
         {
-            bool returnVal = false;
-
             // Try by process name default "ShoreTel" 
             // This process name is available in Settings, so can be modified if required.
 
             Process[] processList = Process.GetProcessesByName(Settings.Default.ShoreTelCommunicatorProcessName);
 
-            if (processList.Length != 0)
-            {
-                returnVal = true;
-            }
-
-            return returnVal;
+            return processList.Length != 0;
         }
 
         private static IntPtr GetShoreTelWindowHandle()
