@@ -32,14 +32,14 @@ namespace ShoretelIntegration_Part.Integration
         private String redialNumber;               // Per Avaya specification: The most recently called number is the number to redial, regardless of outcome ofthat call.
         private readonly System.Object deviceLock = new System.Object();
 
-        private readonly System.Threading.Timer onHookTimer;             // Timer used to send on-hook headset signal after a timeout
-        private readonly System.Threading.Timer offHookEventWindowTimer; // Timer used for a timeout window where we are able to discard the on-hook event resulting from the last call ending if the off-hook event comes in after that. 
+        private readonly Timer onHookTimer;             // Timer used to send on-hook headset signal after a timeout
+        private readonly Timer offHookEventWindowTimer; // Timer used for a timeout window where we are able to discard the on-hook event resulting from the last call ending if the off-hook event comes in after that. 
 
         private CallManager()
         {
             muted = false;
-            onHookTimer = new System.Threading.Timer(SetOnHookDelayed, null, Timeout.Infinite, Timeout.Infinite);
-            offHookEventWindowTimer = new System.Threading.Timer(OffHookEventWindowExpired, null, Timeout.Infinite, Timeout.Infinite);
+            onHookTimer = new Timer(SetOnHookDelayed, null, Timeout.Infinite, Timeout.Infinite);
+            offHookEventWindowTimer = new Timer(OffHookEventWindowExpired, null, Timeout.Infinite, Timeout.Infinite);
         }
 
         public void SetSoftphone(ISoftphone softphone)
